@@ -65,8 +65,8 @@ namespace PortraitMod.Core
 
             // Until a save is read, the window sits centred horizontally and a quarter of the way
             // down. On a screen 1920 pixels wide, x = (1920 - 400) / 2 = 760.
-            float defaultX = (UI.screenWidth - DefaultWidth) / 2f;
-            float defaultY = UI.screenHeight * 0.25f;
+            float defaultX = (Verse.UI.screenWidth - DefaultWidth) / 2f;
+            float defaultY = Verse.UI.screenHeight * 0.25f;
             windowRect = new Rect(defaultX, defaultY, DefaultWidth, DefaultHeight);
 
             // Track last saved rect to detect any position/size change
@@ -91,16 +91,16 @@ namespace PortraitMod.Core
                     // Clamp so it never loads off‑screen
                     float x = manager.windowX >= 0f
                         ? manager.windowX
-                        : (UI.screenWidth - w) / 2f;
+                        : (Verse.UI.screenWidth - w) / 2f;
                     float y = manager.windowY >= 0f
                         ? manager.windowY
-                        : (UI.screenHeight - h) / 2f;
+                        : (Verse.UI.screenHeight - h) / 2f;
 
                     // The far edges are pulled in first and the near edges last, so a window
                     // bigger than the screen ends pinned at 0, not off the left or top. Example:
                     // windowX 1700, width 400 and screen width 1920 give x = 1520.
-                    if (x + w > UI.screenWidth) x = UI.screenWidth - w;
-                    if (y + h > UI.screenHeight) y = UI.screenHeight - h;
+                    if (x + w > Verse.UI.screenWidth) x = Verse.UI.screenWidth - w;
+                    if (y + h > Verse.UI.screenHeight) y = Verse.UI.screenHeight - h;
                     if (x < 0f) x = 0f;
                     if (y < 0f) y = 0f;
 
