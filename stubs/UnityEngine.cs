@@ -128,6 +128,7 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public static float Abs(float f) => Math.Abs(f);
+        public static int Abs(int i) => Math.Abs(i);
         public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -163,6 +164,12 @@ namespace UnityEngine
         public string name = "";
         public bool destroyed;
         public static void Destroy(Object o) { if (o != null) o.destroyed = true; }
+        /// <summary>As in the engine, a destroyed object compares equal to null.</summary>
+        static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
+        public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object o) => ReferenceEquals(this, o);
+        public override int GetHashCode() => base.GetHashCode();
     }
 
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }

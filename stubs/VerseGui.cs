@@ -140,7 +140,7 @@ namespace Verse
             GUI.BeginGroup(local.ContractedBy(Margin));
             DoWindowContents(new Rect(0, 0, local.width - 2 * Margin, local.height - 2 * Margin - (doCloseButton ? 45f : 0f)));
             GUI.EndGroup();
-            if (doCloseButton && Widgets.ButtonText(new Rect(local.width / 2 - 60f, local.height - 40f, 120f, 35f), "CloseButton")) Close();
+            if (doCloseButton && Widgets.ButtonText(new Rect(local.width / 2 - 60f, local.height - 40f, 120f, 35f), "Close")) Close();
             Event e = Event.current;
             if (e.type == EventType.MouseDown && e.button == 0 && local.Contains(e.mousePosition))
             {
