@@ -21,7 +21,7 @@ namespace PortraitModExample
         public readonly Assembly ModAssembly;
         public readonly string ImagesFolder, WorkFolder;
         public readonly List<string> Output = new List<string>();
-        public bool PrintFrames = true;
+        public bool PrintFrames = true, Quiet;
         readonly Dictionary<string, Pawn> pawns = new Dictionary<string, Pawn>();
         static readonly CultureInfo inv = CultureInfo.InvariantCulture;
 
@@ -36,7 +36,9 @@ namespace PortraitModExample
             GenFilePaths.SaveDataFolderPath = Path.Combine(WorkFolder, "Saves");
             Directory.CreateDirectory(Application.persistentDataPath);
             Directory.CreateDirectory(ImagesFolder);
-            ModAssembly = Assembly.LoadFrom(Path.Combine(modFolder, "Assemblies", "PortraitMod.dll"));
+            // A host that already references the mod (the tests) gets that copy; the example loads it from the mod folder.
+            try { ModAssembly = Assembly.Load("PortraitMod"); }
+            catch (FileNotFoundException) { ModAssembly = Assembly.LoadFrom(Path.Combine(modFolder, "Assemblies", "PortraitMod.dll")); }
             var content = new ModContentPack(modFolder);
             Type modType = ModAssembly.GetTypes().First(t => typeof(Mod).IsAssignableFrom(t) && !t.IsAbstract);
             Mod = (Mod)Activator.CreateInstance(modType, content);
@@ -44,7 +46,7 @@ namespace PortraitModExample
                 RuntimeHelpers.RunClassConstructor(t.TypeHandle);
         }
 
-        void Say(string s) { Output.Add(s); Console.WriteLine(s); }
+        void Say(string s) { Output.Add(s); if (!Quiet) Console.WriteLine(s); }
         float F(string s) => float.Parse(s, inv);
         public Pawn P(string name) => pawns[name];
 

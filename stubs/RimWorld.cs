@@ -180,7 +180,8 @@ namespace RimWorld.Planet
 
     public static class WorldPawnsUtility
     {
-        public static bool IsWorldPawn(this Pawn p) => Find.WorldPawns.Contains(p);
+        /// <summary>As in the game, caravan members are world pawns too.</summary>
+        public static bool IsWorldPawn(this Pawn p) => Find.WorldPawns.Contains(p) || p.caravan != null;
     }
 
     public static class CaravanUtility
