@@ -91,7 +91,6 @@ namespace RimWorld
         public bool IsSelected(object o) => selected.Contains(o);
         public void ClearSelection() => selected.Clear();
         public void Select(object o, bool playSound = true, bool forceDesignatorDeselect = true) { if (o != null && !selected.Contains(o)) selected.Add(o); }
-        public void Deselect(object o) => selected.Remove(o);
 
         /// <summary>Selects the current map's spawned pawns whose screen position lies in the box.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -147,7 +146,6 @@ namespace RimWorld.Planet
             foreach (Type t in GenTypes.AllSubclassesNonAbstract(typeof(WorldComponent)))
                 if (!components.Any(c => c.GetType() == t)) components.Add((WorldComponent)Activator.CreateInstance(t, this));
         }
-        public T GetComponent<T>() where T : WorldComponent => components.OfType<T>().FirstOrDefault();
         public void ExposeData()
         {
             if (Scribe.mode == LoadSaveMode.LoadingVars) FillComponents();

@@ -67,7 +67,6 @@ namespace Verse
             {
                 case float f: return f.ToString("R", inv);
                 case Vector2 p: return "(" + p.x.ToString("R", inv) + ", " + p.y.ToString("R", inv) + ")";
-                case Color c: return "#" + ColorUtility.ToHtmlStringRGBA(c);
                 case IFormattable f: return f.ToString(null, inv);
                 default: return v.ToString();
             }
@@ -76,13 +75,11 @@ namespace Verse
         internal static object FromText(string s, Type t)
         {
             if (t == typeof(string)) return s;
-            if (t.IsEnum) return Enum.Parse(t, s);
             if (t == typeof(Vector2))
             {
                 string[] parts = s.Trim('(', ')', ' ').Split(',');
                 return new Vector2(float.Parse(parts[0], inv), float.Parse(parts[1], inv));
             }
-            if (t == typeof(Color)) { ColorUtility.TryParseHtmlString(s, out Color c); return c; }
             return Convert.ChangeType(s, t, inv);
         }
 

@@ -40,7 +40,6 @@ namespace Verse
     public static class DefDatabase<T> where T : Def
     {
         public static readonly List<T> AllDefsListForReading = new List<T>();
-        public static T GetNamed(string defName) => AllDefsListForReading.FirstOrDefault(d => d.defName == defName);
     }
 
     /// <summary>Reads a mod folder as the game does: its About name and id, its MainButtonDefs and its
@@ -164,8 +163,6 @@ namespace Verse
     public static class Log
     {
         public static readonly List<string> Messages = new List<string>();
-        public static void Message(string text) { Messages.Add(text); Console.WriteLine("[log] " + text); }
-        public static void Warning(string text) { Messages.Add(text); Console.WriteLine("[warning] " + text); }
         public static void Error(string text) { Messages.Add(text); Console.WriteLine("[error] " + text); }
     }
 
@@ -208,7 +205,6 @@ namespace Verse
     {
         public Thing Thing;
         public bool IsValid => Thing != null;
-        public LocalTargetInfo(Thing t) { Thing = t; }
     }
 
     public class Stance { }
@@ -296,7 +292,6 @@ namespace Verse
         public Pawn_ApparelTracker apparel = new Pawn_ApparelTracker();
         public Faction Faction => factionInt;
         public bool IsColonist => Faction == Faction.OfPlayer && RaceProps.Humanlike && !prisoner;
-        public bool IsPrisoner => prisoner;
         public bool Dead => dead;
         public bool Downed => health.Downed;
         public bool Drafted => drafter.Drafted;
@@ -324,6 +319,15 @@ namespace Verse
             bool asleep = jobs.curDriver?.asleep ?? false, idle = mindState.IsIdle;
             string job = CurJob?.def.defName;
             List<string> worn = apparel.WornApparel.Select(a => a.def.defName).ToList();
+            string weapon = equipment.Primary?.label;
+            bool inBed = bed != null, medicalBed = bed?.Medical ?? false;
+            Scribe_Values.Look(ref needs.food.CurLevelPercentage, "food", 1f);
+            Scribe_Values.Look(ref needs.rest.CurLevelPercentage, "rest", 1f);
+            Scribe_Values.Look(ref needs.mood.CurLevelPercentage, "mood", 1f);
+            Scribe_Values.Look(ref health.summaryHealth.SummaryHealthPercent, "summaryHealth", 1f);
+            Scribe_Values.Look(ref weapon, "weapon");
+            Scribe_Values.Look(ref inBed, "inBed");
+            Scribe_Values.Look(ref medicalBed, "medicalBed");
             Scribe_Values.Look(ref player, "player");
             Scribe_Values.Look(ref humanlike, "humanlike", true);
             Scribe_Values.Look(ref prisoner, "prisoner");
@@ -344,6 +348,8 @@ namespace Verse
             mindState.IsIdle = idle;
             jobs.StartJob(JobDefOf.Named(job));
             foreach (string d in worn ?? new List<string>()) apparel.Wear(Apparel.Make(d));
+            if (weapon != null) equipment.Primary = new ThingWithComps { label = weapon };
+            if (inBed) bed = new Building_Bed { Medical = medicalBed };
         }
     }
 
@@ -388,7 +394,6 @@ namespace Verse
             foreach (Type t in GenTypes.AllSubclassesNonAbstract(typeof(MapComponent)))
                 if (!components.Any(c => c.GetType() == t)) components.Add((MapComponent)Activator.CreateInstance(t, this));
         }
-        public T GetComponent<T>() where T : MapComponent => components.OfType<T>().FirstOrDefault();
         public void SpawnPawn(Pawn p) { p.spawnedMap = this; mapPawns.Add(p); }
         public void ExposeData()
         {
@@ -444,6 +449,7 @@ namespace Verse
         /// <summary>Loads a game saved by Save as a fresh game: new components read their data back.</summary>
         public static Game Load(string path)
         {
+            foreach (Window w in Find.WindowStack.Windows.ToList()) Find.WindowStack.TryRemove(w, false);
             var g = new Game();
             Current.Game = g;
             Find.Selector = new Selector();
@@ -496,7 +502,6 @@ namespace Verse
     {
         public static WindowStack WindowStack = new WindowStack();
         public static Selector Selector = new Selector();
-        public static Game Game => Current.Game;
         public static Map CurrentMap => Current.Game?.CurrentMap;
         public static List<Map> Maps => Current.Game.Maps;
         public static TickManager TickManager => Current.Game.tickManager;

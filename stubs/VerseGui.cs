@@ -19,7 +19,6 @@ namespace Verse
     {
         public static GameFont Font = GameFont.Small;
         public static TextAnchor Anchor = TextAnchor.UpperLeft;
-        public static bool WordWrap = true;
     }
 
     public static class GenUI
@@ -78,8 +77,6 @@ namespace Verse
         readonly GameFont font;
         Rect rect;
         float curY;
-        public float ColumnWidth => rect.width;
-        public float CurHeight => curY;
         public Listing_Standard(GameFont font) { this.font = font; }
         public Listing_Standard() : this(GameFont.Small) { }
         public void Begin(Rect r) { rect = r; curY = 0; Text.Font = font; GUI.BeginGroup(r); }
@@ -113,7 +110,6 @@ namespace Verse
         public object soundAppear, soundClose;
         public virtual Vector2 InitialSize => new Vector2(500f, 500f);
         protected virtual float Margin => 18f;
-        public bool IsOpen => Find.WindowStack != null && Find.WindowStack.IsOpen(this);
         public abstract void DoWindowContents(Rect inRect);
         public virtual void PreOpen() { }
         public virtual void PostOpen() { }
@@ -162,10 +158,7 @@ namespace Verse
         internal static Vector2 dragStart;
         internal static Rect dragStartRect;
         public IList<Window> Windows => windows.AsReadOnly();
-        public int Count => windows.Count;
-        public bool IsOpen(Window w) => windows.Contains(w);
         public T WindowOfType<T>() where T : class => windows.OfType<T>().FirstOrDefault();
-        public bool IsOpen<T>() => windows.OfType<T>().Any();
 
         public void Add(Window w)
         {

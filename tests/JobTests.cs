@@ -25,18 +25,21 @@ namespace PortraitMod.Tests
         public void Job02_PortraitDataComesBackWithTheSavedGame()
         {
             Game();
+            S("tick 1");
+            Frame();
             PM.SetPortraitUV(P("Alice"), "a.png", 0f, 1f, 0.1f, 0.9f);
             PM.headNotes[P("Alice").thingIDNumber] = "Cook";
             PM.SetCustomColor("NameTextColor", Color.red);
             PM.windowX = 100f;
             PortraitManager before = PM;
-            S("save g.xml", "load g.xml");
+            S("save g.xml", "load g.xml", "tick 1");
+            Frame();
             Assert.NotSame(before, PM);
             Assert.True(PM.TryGetPortraitUV(P("Alice"), out string path, out _, out _, out float vMin, out _));
             Assert.Equal(("a.png", 0.1f), (path, vMin));
             Assert.Equal("Cook", PM.headNotes[P("Alice").thingIDNumber]);
             Assert.Equal(Color.red, PM.GetCustomColor("NameTextColor", Color.white));
-            Assert.Equal(100f, PM.windowX);
+            Assert.Equal(100f, Find.WindowStack.Windows.OfType<PortraitWindow>().Single().windowRect.x);
         }
 
         [Fact]
@@ -57,7 +60,10 @@ namespace PortraitMod.Tests
         {
             Game();
             PM.SetPortraitUV(P("Alice"), Path.Combine(Settings.folderPath, "alice.png"), 0f, 1f, 0.2f, 0.8f);
-            S("tick 1", "select Alice");
+            S("tick 1");
+            Frame();
+            Assert.True(Logged("Portrait (no colonist selected)"));
+            S("select Alice");
             Frame();
             Assert.True(Logged("[300x420] uv(0,0.2 1x0.6)"));
             S("click 1125 376", "click 1103 376");

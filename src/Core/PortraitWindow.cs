@@ -40,7 +40,7 @@ namespace PortraitMod.Core
 
         // Cache for pawn/title to avoid per‑frame string builds
         private string cachedTitle = "";
-        private int cachedPawnId = -1;
+        private int cachedPawnId = int.MinValue;
 
         // Deferred save flag — position/size are written to PortraitManager in WindowUpdate
         private bool saveRequested = false;
