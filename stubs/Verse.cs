@@ -269,7 +269,6 @@ namespace Verse
     {
         public readonly List<Apparel> WornApparel = new List<Apparel>();
         public void Wear(Apparel a, bool dropReplacedApparel = true, bool locked = false) { if (!WornApparel.Contains(a)) WornApparel.Add(a); }
-        public void Remove(Apparel a) => WornApparel.Remove(a);
     }
 
     public class Pawn : ThingWithComps

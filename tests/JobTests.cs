@@ -190,6 +190,14 @@ namespace PortraitMod.Tests
             Assert.True(PM.headHideHats[P("Alice").thingIDNumber]);
             Assert.Equal(new[] { "Apparel_Parka" }, PM.hiddenApparelDefs[P("Alice").thingIDNumber]);
             Assert.Null(Open<Dialog_CropBody>());
+            // The body render leaves hidden apparel out and Alice still wears it all, in order.
+            var worn = P("Alice").apparel.WornApparel.ToList();
+            PM.SetApparelHidden(P("Alice"), worn[0].def, true);
+            PM.SetApparelHidden(P("Alice"), worn[1].def, false);
+            S("tick 300");
+            Frame();
+            Assert.True(Logged("render of Alice wearing [Apparel_Parka]"));
+            Assert.Equal(worn, P("Alice").apparel.WornApparel);
         }
 
         [Fact]

@@ -311,9 +311,11 @@ namespace PortraitMod.Core
                 if (!HeadIconRenderer.bodyPortraitCache.TryGetValue(pid, out Texture bodyTex))
                 {
                     bool headHideHatsFlag = PortraitManager.Instance.headHideHats.TryGetValue(pawn.thingIDNumber, out bool val2) && val2;
-                    List<Apparel> hiddenList = null;
-                    // Apparel whose def name is in the colonist's hidden list is taken off only
-                    // for the render; the finally block wears it again even if rendering throws.
+                    List<Apparel> hiddenList = null, wornList = null;
+                    // Apparel whose def name is in the colonist's hidden list is left out of the
+                    // worn list only for the render, without taking it off, so it stays forced or
+                    // locked; the finally block puts the list back in its order even if rendering
+                    // throws.
                     if (PortraitManager.Instance.hiddenApparelDefs.TryGetValue(pawn.thingIDNumber, out List<string> hiddenDefs) && hiddenDefs.Count > 0)
                     {
                         hiddenList = new List<Apparel>();
@@ -324,7 +326,8 @@ namespace PortraitMod.Core
                                 hiddenList.Add(ap);
                             }
                         }
-                        foreach (var ap in hiddenList) pawn.apparel.Remove(ap);
+                        wornList = new List<Apparel>(pawn.apparel.WornApparel);
+                        foreach (var ap in hiddenList) pawn.apparel.WornApparel.Remove(ap);
                     }
                     try
                     {
@@ -346,7 +349,8 @@ namespace PortraitMod.Core
                     {
                         if (hiddenList != null)
                         {
-                            foreach (var ap in hiddenList) pawn.apparel.Wear(ap);
+                            pawn.apparel.WornApparel.Clear();
+                            pawn.apparel.WornApparel.AddRange(wornList);
                         }
                     }
                     // The result is cached even when it is null, and a null render draws as a grey

@@ -145,11 +145,11 @@ namespace PortraitMod.Core
                     if (HeadIconRenderer.statusIconCache.TryGetValue(pawn.thingIDNumber, out var icons))
                     {
                         // Icons are square at 90% of the panel height, and the row is centred
-                        // using the full list count while the loop below stops at four. Example: a
+                        // for the at most four icons that the loop below draws. Example: a
                         // 64 by 16 panel gives 14.4-pixel icons; three icons span 43.2, so the row
                         // starts 10.4 pixels in and 0.8 pixels below the top.
                         float iconSize = rect.height * 0.9f;
-                        float totalWidth = icons.Count * iconSize;
+                        float totalWidth = Mathf.Min(icons.Count, 4) * iconSize;
                         float startX = rect.x + (rect.width - totalWidth) / 2f;
                         float y = rect.y + (rect.height - iconSize) / 2f;
                         for (int i = 0; i < icons.Count && i < 4; i++)
@@ -211,7 +211,7 @@ namespace PortraitMod.Core
                     // Bar fill
                     var fillRect = new Rect(
                         rect.x,
-                        rect.y + rect.height * (1f - value),
+                        rect.yMax - Mathf.Max(1f, rect.height * value),
                         rect.width,
                         Mathf.Max(1f, rect.height * value)
                     );

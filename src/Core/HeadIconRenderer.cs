@@ -336,12 +336,13 @@ namespace PortraitMod.Core
                 {
                     // 锁定状态下，只允许选择殖民者，不允许选择其他派系成员
                     Pawn pawn = pawns[hoverIndex];
-                    if (!pawn.IsWorldPawn())
+                    Thing target = pawn.Dead && pawn.Corpse != null && pawn.Corpse.Spawned ? (Thing)pawn.Corpse : pawn;
+                    if (target != pawn || !pawn.IsWorldPawn())
                     {
-                        if (!Find.Selector.IsSelected(pawn))
+                        if (!Find.Selector.IsSelected(target))
                         {
                             Find.Selector.ClearSelection();
-                            Find.Selector.Select(pawn, false, true);
+                            Find.Selector.Select(target, false, true);
                         }
                         ev.Use();
                         return;
