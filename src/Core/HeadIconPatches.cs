@@ -96,18 +96,10 @@ namespace PortraitMod.Core
         public static void DrawPatch(Rect rect, int type, Pawn pawn)
         {
             // Hide border when not dragging this patch
-            bool drawBorder = !((type != 0 || HeadIconRenderer.draggingPatch != 0)
-            && (type != 2 || HeadIconRenderer.draggingPatch != 2)
-            && (type != 3 || HeadIconRenderer.draggingPatch != 3)
-            && (type != 4 || HeadIconRenderer.draggingPatch != 4)
-            && (type != 5 || HeadIconRenderer.draggingPatch != 5)
-            && (type != 6 || HeadIconRenderer.draggingPatch != 6)
-            && (type != 7 || HeadIconRenderer.draggingPatch != 7)
-            && (type != 8 || HeadIconRenderer.draggingPatch != 8)
-            && (type != 9 || HeadIconRenderer.draggingPatch != 9)) || HeadIconRenderer.showPatchBorders;
+            bool drawBorder = HeadIconRenderer.draggingPatch == type || HeadIconRenderer.showPatchBorders;
 
-            // drawBorder is true when HeadIconRenderer.draggingPatch equals this type, for types 0
-            // and 2 to 9, or when showPatchBorders is set. For example, type 4 gets a box while
+            // drawBorder is true when HeadIconRenderer.draggingPatch equals this type or when
+            // showPatchBorders is set. For example, type 4 gets a box while
             // draggingPatch is 4 but not while it is 5. A type with no case below draws nothing,
             // not even a border.
             switch (type)
