@@ -388,9 +388,9 @@ namespace PortraitMod.Core
                 {
                     // The death mark is 80 percent of the shorter side and centered: a 50 by 60
                     // rect gets a 40-wide square at (5, 10) from its corner.
-                    float souSize = Mathf.Min(rect.width, rect.height) * 0.8f;
-                    Rect souRect = new Rect(rect.center.x - souSize / 2f, rect.center.y - souSize / 2f, souSize, souSize);
-                    GUI.DrawTexture(souRect, HeadIconRenderer.deadColonistTex);
+                    float markSize = Mathf.Min(rect.width, rect.height) * 0.8f;
+                    Rect markRect = new Rect(rect.center.x - markSize / 2f, rect.center.y - markSize / 2f, markSize, markSize);
+                    GUI.DrawTexture(markRect, HeadIconRenderer.deadColonistTex);
                 }
             }
         }

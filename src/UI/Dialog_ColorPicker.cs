@@ -148,16 +148,16 @@ namespace PortraitMod.UI
                 Widgets.Label(labelRect, ("PortraitMod.Color." + key).Translate());
 
                 // 当前颜色（小方块）
-                Rect resetRect = new Rect(labelRect.xMax + 5f, rowY + 2f, ResetBtnSize, ResetBtnSize);
+                Rect swatchRect = new Rect(labelRect.xMax + 5f, rowY + 2f, ResetBtnSize, ResetBtnSize);
                 // GUI.color tints the white texture into a swatch. It must go back to white, or
                 // the following draws would be tinted too.
                 GUI.color = currentItemColor;
-                GUI.DrawTexture(resetRect, Texture2D.whiteTexture);
+                GUI.DrawTexture(swatchRect, Texture2D.whiteTexture);
                 GUI.color = Color.white;
-                Widgets.DrawBox(resetRect, 1);
+                Widgets.DrawBox(swatchRect, 1);
 
                 // 选择按钮
-                Rect selectRect = new Rect(resetRect.xMax + 10f, rowY, 60f, RowHeight);
+                Rect selectRect = new Rect(swatchRect.xMax + 10f, rowY, 60f, RowHeight);
                 if (Widgets.ButtonText(selectRect, "PortraitMod.ColorPicker.Select".Translate()))
                 {
                     selectedKey = key;
@@ -170,11 +170,10 @@ namespace PortraitMod.UI
                 Rect resetBtnRect = new Rect(selectRect.xMax + 10f, rowY + 4f, ResetBtnSize, ResetBtnSize);
                 if (Widgets.ButtonText(resetBtnRect, "R"))
                 {
-                    Color defVal = kvp.Value;
                     // The default is written even if the key was never customised. The editing
                     // fields are reloaded only when this row is the selected one, so the sliders
                     // do not keep showing the old colour.
-                    PortraitManager.Instance.SetCustomColor(key, defVal);
+                    PortraitManager.Instance.SetCustomColor(key, defColor);
                     if (selectedKey == key)
                         UpdateCurrentColor();
                 }

@@ -114,11 +114,11 @@ namespace PortraitMod.UI
                 GUI.enabled = true;
 
                 // 🟠 HEAD UV crop (enabled when a portrait or a head portrait exists)
-                bool headBodyFlag = readyForCrop || PortraitManager.Instance.HasHeadPortrait(selectedPawn);
-                GUI.enabled = headBodyFlag;
+                bool readyForHeadCrop = readyForCrop || PortraitManager.Instance.HasHeadPortrait(selectedPawn);
+                GUI.enabled = readyForHeadCrop;
                 if (Widgets.ButtonText(new Rect(160, 0, 150, 28), "PortraitMod.TabWindow.EditHeadCrop".Translate()))
                 {
-                    if (headBodyFlag)
+                    if (readyForHeadCrop)
                     {
                         // Try to get head UV first, fall back to portrait UV
                         float uMin = 0f, uMax = 1f, vMin = 0f, vMax = 1f;
@@ -129,7 +129,7 @@ namespace PortraitMod.UI
                         // path.
                         if (!PortraitManager.Instance.TryGetHeadPortraitUV(selectedPawn, out headTexPath, out uMin, out uMax, out vMin, out vMax))
                         {
-                            if (PortraitManager.Instance.TryGetPortraitUV(selectedPawn, out headTexPath, out uMin, out uMax, out vMin, out vMax)) { }
+                            PortraitManager.Instance.TryGetPortraitUV(selectedPawn, out headTexPath, out uMin, out uMax, out vMin, out vMax);
                         }
                         if (!headTexPath.NullOrEmpty())
                         {
