@@ -288,7 +288,7 @@ namespace PortraitMod.Core
             if (ev.type == EventType.MouseDown && ev.button == 0 && hoverIndex >= 0 && draggingHeadIndex < 0 && draggingPatch < 0 && !draggingAllRight)
             {
                 // 双击跳转并选中（锁定时也可触发）
-                if (UnityEngine.Event.current.clickCount == 2)
+                if (ev.clickCount == 2)
                 {
                     Pawn p = pawns[hoverIndex];
                     // A dead pawn's corpse on a map is handled first: the view switches to that
@@ -336,7 +336,7 @@ namespace PortraitMod.Core
                 {
                     // 锁定状态下，只允许选择殖民者，不允许选择其他派系成员
                     Pawn pawn = pawns[hoverIndex];
-                    Thing target = pawn.Dead && pawn.Corpse != null && pawn.Corpse.Spawned ? (Thing)pawn.Corpse : pawn;
+                    Thing target = pawn.Dead && pawn.Corpse != null && pawn.Corpse.Spawned ? pawn.Corpse : pawn;
                     if (target != pawn || !pawn.IsWorldPawn())
                     {
                         if (!Find.Selector.IsSelected(target))
@@ -368,7 +368,7 @@ namespace PortraitMod.Core
             {
                 Pawn pawn = pawns[draggingHeadIndex];
                 Vector2 c = pm.headIconCenters[pawn.thingIDNumber];
-                float moved = UnityEngine.Vector2.Distance(mouse, dragHeadStartMouse);
+                float moved = Vector2.Distance(mouse, dragHeadStartMouse);
                 // A release within 2 px of the press counts as a click. It selects the spawned
                 // corpse of a dead pawn, or otherwise any pawn that is not a world pawn. An item
                 // that is already selected is left alone, so the rest of a multi-selection

@@ -65,8 +65,6 @@ namespace PortraitMod.UI {
         /// in by value.
         /// </summary>
         private int DrawIntervalSlider(Listing_Standard listing, string label, int currentValue, int defaultValue) {
-            float val = currentValue;
-
             // Takes a 30-pixel row from the listing and places the label, the 120-pixel slider and
             // the value text at fixed offsets inside it.
             Rect rowRect = listing.GetRect(RowHeight);
@@ -74,7 +72,7 @@ namespace PortraitMod.UI {
             Widgets.Label(labelRect, label);
 
             Rect sliderRect = new Rect(rowRect.x + 210f, rowRect.y, SliderWidth, rowRect.height);
-            float newVal = GUI.HorizontalSlider(sliderRect, val, MinValue, MaxValue);
+            float newVal = GUI.HorizontalSlider(sliderRect, currentValue, MinValue, MaxValue);
             // Snaps to the nearest step, so 217 becomes round(7.23)*30 = 210; a stored value that
             // is not a multiple of 30 is snapped on the first draw.
             newVal = Mathf.Round(newVal / Step) * Step;
