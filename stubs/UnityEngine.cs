@@ -333,9 +333,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.Rendering
-{
-    // Stand-in for the engine's rendering namespace; nothing of it is called by the mod.
-    public enum GraphicsDeviceType { Null = 4 }
-}

@@ -7,7 +7,6 @@
  * SaveAndClose. Without a cached body texture, a blank placeholder stands in for the preview and
  * the ratio buttons do nothing.
  */
-using HarmonyLib;
 using RimWorld;
 using UnityEngine;
 using Verse;

@@ -5,13 +5,9 @@
  * PortraitManager.SetHeadPortraitUV and closes the window. Each frame the preview, the sliders and
  * the ratio buttons run in that order and share the same UV and drag fields.
  */
-using HarmonyLib;
-using RimWorld;
 using UnityEngine;
 using Verse;
-using UnityEngine.Rendering;
 using PortraitMod.Core;
-using System.Linq;
 
 namespace PortraitMod.UI;
 
