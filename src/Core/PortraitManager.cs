@@ -358,7 +358,7 @@ namespace PortraitMod.Core
             Scribe_Values.Look(ref headWindowH, "headWindowH", 100f);
             Scribe_Values.Look(ref headSize,    "headSize",    48f );
 
-            // --- Новое: Head Panel ---
+            // --- Head Panel ---
             Scribe_Collections.Look(ref headIconCenters, "headIconCenters", LookMode.Value, LookMode.Value);
             Scribe_Values.Look(ref headIconSize,    "headIconSize",    48f);
             Scribe_Values.Look(ref showHeadIcons,   "showHeadIcons",   true);

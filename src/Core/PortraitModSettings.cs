@@ -9,7 +9,7 @@ namespace PortraitMod.Core
 {
     public class PortraitModSettings : ModSettings
     {
-        // --- Existing settings ---
+        // --- Folder, portrait size and random assignment ---
         public string folderPath = "";
         /// <summary>
         /// portraitHeightPercent and randomAssignChance are fractions: 0.6 and 0.25 mean 60% and

@@ -16,7 +16,7 @@ namespace PortraitMod.Core
     public class PortraitWindowStarter_MapComponent : MapComponent
     {
         private bool portraitWindowAdded = false;
-        private bool headRendererInitialized = false; // 新增标志位
+        private bool headRendererInitialized = false;
         private int tickCounter = 0;
         /// <summary>
         /// Neither counter is saved, so both intervals restart from zero after loading.
@@ -49,7 +49,7 @@ namespace PortraitMod.Core
             {
                 // Runs on the first tick of each map's component, so several maps each call it
                 // once.
-                HeadIconRenderer.Initialize(); // 新增初始化
+                HeadIconRenderer.Initialize();
                 headRendererInitialized = true;
             }
 
